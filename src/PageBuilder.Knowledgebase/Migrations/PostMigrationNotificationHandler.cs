@@ -234,7 +234,7 @@ public partial class PostMigrationNotificationHandler : INotificationHandler<Mig
                             Udi = Udi.Create("element", keySet["header"]),
                             Data = new Dictionary<string, object?>
                             {
-                                { "option", new string[] { HeaderFooterOption().Replace(headerConfigurableMap["RazorView"]?.ToString() ?? string.Empty, "$1-$2")  ?? "header-1" } },
+                                { "option", new string[] { HeaderFooterOption().Replace(headerConfigurableMap["RazorView"]?.ToString() ?? string.Empty, "$1-$2").NullOrWhiteSpaceAsNull()  ?? "header-1" } },
                                 { "showHeaderOnScroll" , showHeaderOnScroll ?? true },
                                 { "background" , baseline["header"]?["background"]?.ToString() ?? "#ffffff" },
                                 { "dropdownBackground" , baseline["header"]?["dropdownBackground"]?.ToString() ?? "#ffffff" },
@@ -382,7 +382,7 @@ public partial class PostMigrationNotificationHandler : INotificationHandler<Mig
                             ContentTypeKey = Guid.Parse("2213b5c3-e2b8-4288-932c-8661c3f8e616"), // elementFooter
                             Udi = Udi.Create("element", keySet["footer"]),
                              Data = new Dictionary<string, object?>{
-                                { "option", new string[] {  HeaderFooterOption().Replace(footerConfigurableMap["RazorView"]?.ToString() ?? string.Empty, "$1-$2") ?? "footer-1" } },
+                                { "option", new string[] {  HeaderFooterOption().Replace(footerConfigurableMap["RazorView"]?.ToString() ?? string.Empty, "$1-$2").NullOrWhiteSpaceAsNull() ?? "footer-1" } },
                                 { "background" , baseline["footer"]?["background"]?.ToString() ?? "#000000" },
                                 { "title" , baseline["footer"]?["title"]?.ToString() ?? "#f3f6f4" },
                                 { "link" , baseline["footer"]?["link"]?.ToString() ?? "#f3f6f4" },
@@ -402,7 +402,7 @@ public partial class PostMigrationNotificationHandler : INotificationHandler<Mig
 
         foreach (IContent? item in contents)
         {
-            _contentService.SaveAndPublishBranch(item, PublishBranchFilter.IncludeUnpublished);
+            _contentService.PublishBranch(item, PublishBranchFilter.IncludeUnpublished, ["*"]);
         }
 
         IContentType? blockGridContentType = _contentTypeService.Get("blockGrid");
@@ -423,7 +423,7 @@ public partial class PostMigrationNotificationHandler : INotificationHandler<Mig
                 contentProperty.SortOrder = 1;
             }
 
-            _contentTypeService.Save(blockGridContentType);
+            _contentTypeService.UpdateAsync(blockGridContentType, Constants.Security.SuperUserKey).GetAwaiter().GetResult();
         }
     }
 
