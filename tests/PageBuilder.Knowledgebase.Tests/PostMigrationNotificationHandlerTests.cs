@@ -46,6 +46,7 @@ public class PostMigrationNotificationHandlerTests
 
         Assert.Equal("#fafafa", (string?)JObject.Parse((string)Element(BackgroundColor)["backgroundColor"]!)["background"]);
         Assert.Equal("#bcbcbcB2", (string?)Element(Card)["shadowColor"]);
+        Assert.Equal("#ffffff", (string?)Element(Button)["secondaryFill"]);
         JObject h1Font = JObject.Parse((string)Element(Headings[0])["font"]!);
         Assert.Equal(["Merriweather", "700", "48", "40", "32"], new[] { "fontFamily", "fontWeight", "fontSizeDesktop", "fontSizeTablet", "fontSizeMobile" }.Select(key => (string?)h1Font[key]));
         Assert.Equal("header-2", (string?)Element(Header)["option"]![0]);

@@ -371,6 +371,7 @@ public partial class PostMigrationNotificationHandler : INotificationHandler<Mig
                                 { "primaryStrokeHover", baseline["button"]?["strokeHover"]?.ToString() },
                                 { "secondaryText",		baseline["buttonSecondary"]?["text"]?.ToString() },
                                 { "secondaryTextHover",	baseline["buttonSecondary"]?["textHover"]?.ToString() },
+                                { "secondaryFill",		baseline["buttonSecondary"]?["fill"]?.ToString() },
                                 { "secondaryFillHover",	baseline["buttonSecondary"]?["fillHover"]?.ToString() },
                                 { "secondaryStroke",	baseline["buttonSecondary"]?["stroke"]?.ToString() },
                                 { "secondaryStrokeHover",baseline["buttonSecondary"]?["strokeHover"]?.ToString() },
