@@ -163,9 +163,11 @@ public class StandInHost
         _pages[page.Id] = (IContent)page.DeepClone();
     }
 
-    // Publishes the saved page and its descendants; unpublished descendants only with IncludeUnpublished
+    // Saves the page it is handed, as Umbraco does, then publishes it and its saved descendants; unpublished
+    // descendants only with IncludeUnpublished
     private List<PublishResult> PublishBranch(IContent page, PublishBranchFilter filter)
     {
+        Save(page);
         List<IContent> branch = [_pages[page.Id]];
         for (int i = 0; i < branch.Count; i++)
         {

@@ -52,7 +52,6 @@ public partial class PostMigrationNotificationHandler : INotificationHandler<Mig
             return;
         }
 
-        IEnumerable<IContent> contents = _contentService.GetRootContent();
         using IScope scope = _scopeProvider.CreateScope(autoComplete: true);
 
         using IDisposable suppression = scope.Notifications.Suppress();
@@ -401,6 +400,7 @@ public partial class PostMigrationNotificationHandler : INotificationHandler<Mig
             }
         }
 
+        IEnumerable<IContent> contents = _contentService.GetRootContent();
         foreach (IContent? item in contents)
         {
             _contentService.PublishBranch(item, PublishBranchFilter.IncludeUnpublished, ["*"]);
