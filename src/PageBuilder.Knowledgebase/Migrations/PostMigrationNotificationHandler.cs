@@ -79,7 +79,7 @@ public partial class PostMigrationNotificationHandler : INotificationHandler<Mig
                     string? headerConfigurable = item.GetValue<string>("headerOptions");
                     string? footerConfigurable = item.GetValue<string>("footerOptions");
 
-                    string? colorPalletJson = item.GetValue<string>("colorPalette");
+                    string? colorPaletteJson = item.GetValue<string>("colorPalette");
                     string? baselineColors = item.GetValue<string>("baselineColors");
                     string? stylingJson = item.GetValue<string>("styling");
                     string? fontData = item.GetValue<string>("fonts");
@@ -90,7 +90,7 @@ public partial class PostMigrationNotificationHandler : INotificationHandler<Mig
                     object? logoHover = item.GetValue("logoHover");
                     object? useCrop = item.GetValue("useCrop");
 
-                    JArray colorPallet = JArray.Parse(colorPalletJson ?? "[]");
+                    JArray colorPalette = JArray.Parse(colorPaletteJson ?? "[]");
 
                     baselineColors ??= "{}";
 
@@ -205,7 +205,7 @@ public partial class PostMigrationNotificationHandler : INotificationHandler<Mig
                                     new JObject
                                     {
                                         { "background", baseline["content"]?["background"]?.ToString() },
-                                        { "colorPalette", new JArray(colorPallet.OfType<JObject>().Select(p =>
+                                        { "colorPalette", new JArray(colorPalette.OfType<JObject>().Select(p =>
                                             {
                                                 AddHashToColors(p);
 
@@ -410,15 +410,15 @@ public partial class PostMigrationNotificationHandler : INotificationHandler<Mig
 
         if (blockGridContentType is not null)
         {
-            var content = blockGridContentType.PropertyGroups.FirstOrDefault(x => x.Alias == "content")?.PropertyTypes;
+            PropertyTypeCollection? contentPropertyTypes = blockGridContentType.PropertyGroups.FirstOrDefault(x => x.Alias == "content")?.PropertyTypes;
 
-            IPropertyType? widthSwitcher = content?.FirstOrDefault(x => x.Alias =="widthSwitcher");
+            IPropertyType? widthSwitcher = contentPropertyTypes?.FirstOrDefault(x => x.Alias =="widthSwitcher");
             if (widthSwitcher is not null)
             {
                 widthSwitcher.SortOrder = 0;
             }
 
-            IPropertyType? contentProperty = content?.FirstOrDefault(x => x.Alias == "content");
+            IPropertyType? contentProperty = contentPropertyTypes?.FirstOrDefault(x => x.Alias == "content");
             if (contentProperty is not null)
             {
                 contentProperty.SortOrder = 1;
@@ -448,9 +448,9 @@ public partial class PostMigrationNotificationHandler : INotificationHandler<Mig
     {
         if (token.Type == JTokenType.Object)
         {
-            foreach (JProperty d in ((JObject)token).Properties())
+            foreach (JProperty property in ((JObject)token).Properties())
             {
-                AddHashToColors(d.Value);
+                AddHashToColors(property.Value);
             }
         }
         else if (token.Type == JTokenType.String)
