@@ -92,9 +92,7 @@ public partial class PostMigrationNotificationHandler : INotificationHandler<Mig
 
                     JArray colorPalette = JArray.Parse(colorPaletteJson ?? "[]");
 
-                    baselineColors ??= "{}";
-
-                    JObject baseline = JObject.Parse(baselineColors);
+                    JObject baseline = JObject.Parse(baselineColors ?? "{}");
                     AddHashToColors(baseline);
 
                     JArray styling = JArray.Parse(stylingJson ?? "[]");
@@ -401,7 +399,7 @@ public partial class PostMigrationNotificationHandler : INotificationHandler<Mig
         }
 
         IEnumerable<IContent> contents = _contentService.GetRootContent();
-        foreach (IContent? item in contents)
+        foreach (IContent item in contents)
         {
             _contentService.PublishBranch(item, PublishBranchFilter.IncludeUnpublished, ["*"]);
         }
@@ -456,7 +454,7 @@ public partial class PostMigrationNotificationHandler : INotificationHandler<Mig
         else if (token.Type == JTokenType.String)
         {
             string value = token.ToString();
-            if (value.StartsWith('#') is not true)
+            if (!value.StartsWith('#'))
             {
                 ((JValue)token).Value = "#" + value;
             }
